@@ -13,9 +13,10 @@ namespace UpdtValues
     [System.Runtime.InteropServices.ClassInterfaceAttribute(System.Runtime.InteropServices.ClassInterfaceType.None)]
     public class MyMethods : IMyInterface
     {
-        static SqlConnection conn = new SqlConnection("server=192.168.0.217;uid=sa;pwd=<password>;database=zonghe");
+        static string Server = Environment.GetEnvironmentVariable("UPDTVALUES_SERVER");//数据库服务器地址
+        static SqlConnection conn = new SqlConnection("server=" + Server + ";uid=sa;pwd=<password>;database=zonghe");
         static SqlCommand com = new SqlCommand();
-        static SqlConnection conn2 = new SqlConnection("server=192.168.0.217;uid=sa;pwd=<password>;database=market");
+        static SqlConnection conn2 = new SqlConnection("server=" + Server + ";uid=sa;pwd=<password>;database=market");
         static SqlCommand com2 = new SqlCommand();
         public static int UpdateParameters(string MyParameters)
         {
@@ -282,7 +283,7 @@ namespace UpdtValues
                     }
                 }
 
-                conn = new SqlConnection("server=192.168.0.217;uid=sa;pwd=<password>;database=zonghe");
+                conn = new SqlConnection("server=" + Server + ";uid=sa;pwd=<password>;database=zonghe");
                 string mystring = "INSERT INTO CP_OutData (Product_SN,paradata) VALUES (@SN,@data)";
                 SqlCommand MyCom = new SqlCommand(mystring, conn);
                 MyCom.Parameters.AddWithValue("@SN", SN);
