@@ -94,7 +94,7 @@ namespace SqlServer
                     }
                 }
             }
-            catch (Exception e) when (e is IOException || e is EndOfStreamException)
+            catch (IOException)
             {
             }
             finally
