@@ -43,7 +43,7 @@ namespace SqlServer
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                Task.Run(() => Serve(client));
+                Task.Factory.StartNew(() => Serve(client), TaskCreationOptions.LongRunning);//每个客户端一个线程
             }
         }
 
@@ -185,12 +185,12 @@ namespace SqlServer
             return parameters;
         }
 
-        //SQLite 不认的 T-SQL：select top N、字符串的 +、identity 列、(max) 类型
+        //SQLite 不认的 T-SQL：字符串的 +、identity 列、@@IDENTITY、(max) 类型
         static string Translate(string sql)
         {
-            sql = Regex.Replace(sql, @"^\s*select\s+top\s+(\d+)\s+(.*)$", "select $2 limit $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             sql = Regex.Replace(sql, @"'\s*\+|\+\s*'", m => m.Value.Replace("+", "||"));
             sql = Regex.Replace(sql, @"\bint\s+identity\s*\(\s*1\s*,\s*1\s*\)\s+primary\s+key", "integer primary key autoincrement", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, "@@IDENTITY", "last_insert_rowid()", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
         }
 
@@ -251,7 +251,7 @@ namespace SqlServer
             for (int i = 0; i < names.Length; i++)
             {
                 object first = rows.Find(r => !(r[i] is DBNull))?[i];
-                kinds[i] = first is long ? 'i' : first is byte[] ? 'b' : 's';
+                kinds[i] = first is long && rows.TrueForAll(r => r[i] is long || r[i] is DBNull) ? 'i' : first is byte[] ? 'b' : 's';
                 w.Write(0);
                 w.Write((ushort)1);
                 if (kinds[i] == 'i')

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace UpdtValues.Tests
@@ -18,23 +20,43 @@ namespace UpdtValues.Tests
             return StandIn.Rows(database, "select ParameterSN, ParameterValue from CP_ProductParameter where UploadParameterLogID=@p0", log).ToArray();
         }
 
+        /// <summary>upload 进行时，另一台测试工具不断向同一库插入上传记录</summary>
+        static int WhileAnotherStationUploads(string database, Func<int> upload)
+        {
+            int inserted = 0;
+            bool done = false;
+            Task station = Task.Run(() =>
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    StandIn.Rows(database, "insert into CP_ProductParameterUploadLog (Product_SN) values ('OTHER')");
+                    Interlocked.Increment(ref inserted);
+                }
+            });
+            SpinWait.SpinUntil(() => Volatile.Read(ref inserted) > 0);
+            int result = upload();
+            Volatile.Write(ref done, true);
+            station.Wait();
+            return result;
+        }
+
         [Fact]
         public void SendParametersWritesOutDataThenLogAndValuesIntoMarket()
         {
-            string s = "上传者€U01|设备序号€SND000000000001|时间€2026-12-10 10:00|IP地址€~10.0.0.5~|端口€8080|";
+            string s = "上传者€U01|设备序号€SND000000000001|时间€2026-12-10 10:00|IP地址€~10.0.0.5~|网关€10.0.0.1|端口€8080|";
             Assert.Equal(1, host.SendParameters(s));
             Assert.Equal(new[] { s }, StandIn.Rows("zonghe", "select paradata from CP_OutData where Product_SN=@p0", "SND000000000001"));
             string log = LogOf("market", "SND000000000001", "2026-12-10 10:00", "U01");
-            Assert.Equal(new[] { "7|10.0.0.5", "8|8080" }, ValuesOf("market", log));
+            Assert.Equal(new[] { "7|10.0.0.5", "|10.0.0.1", "8|8080" }, ValuesOf("market", log));
         }
 
         [Fact]
         public void SaveParametersWritesLogAndValuesIntoZongheAndLinksTheRecord()
         {
             StandIn.Rows("market", "insert into M_CPOutParameterRecord (ProductSN) values (@p0)", "SAV000000000001");
-            Assert.Equal(1, host.SaveParameters("上传者€U02|设备序号€SAV000000000001|时间€t2|IP地址€10.0.0.6|端口€9090|"));
+            Assert.Equal(1, WhileAnotherStationUploads("zonghe", () => host.SaveParameters("上传者€U02|设备序号€SAV000000000001|时间€t2|IP地址€10.0.0.6|网关€10.0.0.1|端口€9090|")));
             string log = LogOf("zonghe", "SAV000000000001", "t2", "U02");
-            Assert.Equal(new[] { "7|10.0.0.6", "8|9090" }, ValuesOf("zonghe", log));
+            Assert.Equal(new[] { "7|10.0.0.6", "|10.0.0.1", "8|9090" }, ValuesOf("zonghe", log));
             Assert.Equal(new[] { log }, StandIn.Rows("market", "select RealParameterUploadLogID from M_CPOutParameterRecord where ProductSN=@p0", "SAV000000000001"));
         }
 
@@ -58,6 +80,9 @@ namespace UpdtValues.Tests
             Assert.True(host.TransferBinContent("fw.bin", out data, out length));
             Assert.Equal(content, data);
             Assert.Equal(10000, length);
+            //web server 会同时下载
+            Barrier start = new Barrier(8);
+            Assert.All(Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(() => { start.SignalAndWait(); return host.TransferBinContent("fw.bin", out byte[] d, out int n); }, TaskCreationOptions.LongRunning)).ToArray(), download => Assert.True(download.Result));
         }
 
         [Fact]
@@ -71,8 +96,8 @@ namespace UpdtValues.Tests
         [Fact]
         public void UpdateParameters_CMatchesLabelsWithLikeIntoZonghe()
         {
-            Assert.Equal(1, MyMethods.UpdateParameters_C("上传者\u0080U06|设备序号\u0080UPC000000000001|时间\u0080t6|IP\u0080v1|"));
-            Assert.Equal(new[] { "7|v1" }, ValuesOf("zonghe", LogOf("zonghe", "UPC000000000001", "t6", "U06")));
+            Assert.Equal(1, MyMethods.UpdateParameters_C("上传者\u0080U06|设备序号\u0080UPC000000000001|时间\u0080t6|IP\u0080v1|网关\u0080g1|"));
+            Assert.Equal(new[] { "7|v1", "|g1" }, ValuesOf("zonghe", LogOf("zonghe", "UPC000000000001", "t6", "U06")));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -18,6 +19,7 @@ namespace UpdtValues
         static SqlCommand com = new SqlCommand();
         static SqlConnection conn2 = new SqlConnection("server=" + Server + ";uid=sa;pwd=<password>;database=market");
         static SqlCommand com2 = new SqlCommand();
+        [MethodImpl(MethodImplOptions.Synchronized)]//静态连接与命令共用，一次一个调用
         public static int UpdateParameters(string MyParameters)
         {
             /****程序用途：MyParameters是一连串配置参数及其值的字符串，长度不限，格式固定
@@ -61,7 +63,7 @@ namespace UpdtValues
                 com.Parameters.AddWithValue("@UploaderSN", ParArray[0, 1] ?? "");
                 com.ExecuteNonQuery();
                 /***获取新插入记录标识（返回值）***/
-                SqlString = "select top 1 max(DataID) as DataID from " + TableName;
+                SqlString = "select @@IDENTITY as DataID";//本连接刚插入的记录，不取他人的
                 com.CommandText = SqlString;
                 com.Parameters.Clear();
                 SqlDataReader DmIdReader = com.ExecuteReader();
@@ -78,6 +80,7 @@ namespace UpdtValues
                     com.Parameters.Clear();
                     com.Parameters.AddWithValue("@Label", ParArray[j, 0] ?? "");
                     DmIdReader = com.ExecuteReader();
+                    PSN = "";//参数表无此标签时不沿用上一个SN
                     if (DmIdReader.Read())
                         PSN = DmIdReader.GetValue(0).ToString();
                     DmIdReader.Close();
@@ -105,6 +108,7 @@ namespace UpdtValues
             return DataID;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]//静态连接与命令共用，一次一个调用
         public static int OperateSQL(string[,] ValRet)
         {
 
@@ -151,7 +155,7 @@ namespace UpdtValues
                     com.Parameters.AddWithValue("@UploaderSN", ValRet[0, 1] ?? "");
                     com.ExecuteNonQuery();
                     /***获取新插入记录标识（返回值）***/
-                    SqlString = "select top 1 max(DataID) as DataID from " + TableName;
+                    SqlString = "select @@IDENTITY as DataID";//本连接刚插入的记录，不取他人的
                     com.CommandText = SqlString;
                     com.Parameters.Clear();
                     SqlDataReader DmIdReader = com.ExecuteReader();
@@ -177,6 +181,7 @@ namespace UpdtValues
                         com.Parameters.Clear();
                         com.Parameters.AddWithValue("@Label", ValRet[j, 0] ?? "");
                         DmIdReader = com.ExecuteReader();
+                        PSN = "";//参数表无此标签时不沿用上一个SN
                         if (DmIdReader.Read())
                             PSN = DmIdReader.GetValue(0).ToString();
                         DmIdReader.Close();
@@ -313,6 +318,7 @@ namespace UpdtValues
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]//静态连接与命令共用，一次一个调用
         public static int UpdateParameters_C(string MyParameters)
         {
             /****程序用途：MyParameters是一连串配置参数及其值的字符串，长度不限，格式固定
@@ -356,7 +362,7 @@ namespace UpdtValues
                 com.Parameters.AddWithValue("@UploaderSN", ParArray[0, 1] ?? "");
                 com.ExecuteNonQuery();
                 /***获取新插入记录标识（返回值）***/
-                SqlString = "select top 1 max(DataID) as DataID from " + TableName;
+                SqlString = "select @@IDENTITY as DataID";//本连接刚插入的记录，不取他人的
                 com.CommandText = SqlString;
                 com.Parameters.Clear();
                 SqlDataReader DmIdReader = com.ExecuteReader();
@@ -373,6 +379,7 @@ namespace UpdtValues
                     com.Parameters.Clear();
                     com.Parameters.AddWithValue("@Label", ParArray[j, 0] ?? "");
                     DmIdReader = com.ExecuteReader();
+                    PSN = "";//参数表无此标签时不沿用上一个SN
                     if (DmIdReader.Read())
                         PSN = DmIdReader.GetValue(0).ToString();
                     DmIdReader.Close();
@@ -425,6 +432,7 @@ namespace UpdtValues
             return ParArray;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]//静态连接与命令共用，一次一个调用
         public static bool GetBinContent(string BinName, out byte[] ReadFileBuffer, out int FileLength)
         {
             try
@@ -475,6 +483,7 @@ namespace UpdtValues
             finally { conn.Close(); }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]//静态连接与命令共用，一次一个调用
         public static bool GetDeviceParameter(string ProductSN, out string DeviceParameters)
         {
             try
