@@ -555,7 +555,6 @@ namespace UpdtValues
 
         public int Para(string MyParameters)
         {
-            int INumeral = 1;
             string[,] ValRet = ReturnValues(MyParameters);
             string S1 = "IP地址";
             if (S1.Equals(ValRet[3, 0]))
@@ -563,7 +562,7 @@ namespace UpdtValues
             else
                 MessageBox.Show(ValRet[3, 0]);
             
-            return INumeral;
+            return 1;
         }
 
         /// <summary>
