@@ -248,8 +248,7 @@ namespace UpdtValues
                         ParArray[i, 1] = multipara[1].Replace("\r", "").Replace("\n", "").Trim(System.Convert.ToChar(126));
                     }
                 }
-                DataID = OperateSQL(ParArray);
-                return DataID;
+                return OperateSQL(ParArray);
             }
             catch (System.Exception)
             {
@@ -263,12 +262,11 @@ namespace UpdtValues
             SqlConnection conn = new SqlConnection();
             try
             {
-                string MyParameters = data;
                 string[] ParametersArray;
                 string[,] ParArray;//该数组用来存储参数和参数值
                 char[] charParameters = { (System.Convert.ToChar(124)) };
-                //通过该数组将MyParameters拆分，每位是一个参数及其值
-                ParametersArray = MyParameters.Split(charParameters);
+                //通过该数组将data拆分，每位是一个参数及其值
+                ParametersArray = data.Split(charParameters);
                 string SN = "";
                 if (ParametersArray.Length < 4) return false;
                 ParArray = new string[ParametersArray.Length - 1, 2];
@@ -542,15 +540,13 @@ namespace UpdtValues
         public int SendParameters(string MyParameters)
         {            
             InsertCPOutData(MyParameters);
-            int a = UpdateParameters(MyParameters);
-            return a;
+            return UpdateParameters(MyParameters);
         }
       
         public int SaveParameters(string MyParameters)
         {
             InsertCPOutData(MyParameters);
-            int a = UpdateParameters_2(MyParameters);
-            return a;
+            return UpdateParameters_2(MyParameters);
         }
 
         public int Para(string MyParameters)
@@ -574,8 +570,7 @@ namespace UpdtValues
         /// <param name="bytelenth">返回文件长度</param>
         public bool TransferBinContent(string BinName, out byte[] data, out int bytelenth)
         {
-            bool ret = GetBinContent(BinName, out data, out bytelenth);
-            return ret;
+            return GetBinContent(BinName, out data, out bytelenth);
         }
 
         /// <summary>
@@ -585,8 +580,7 @@ namespace UpdtValues
         /// <param name="DeviceParameters">查询结果以字符串形式返回（输出参数）</param>
         public bool TransferDeviceParameter(string ProductSN, out string DeviceParameters)
         {
-            bool ret = GetDeviceParameter(ProductSN, out DeviceParameters);
-            return ret;
+            return GetDeviceParameter(ProductSN, out DeviceParameters);
         }
 
         #endregion
